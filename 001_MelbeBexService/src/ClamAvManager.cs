@@ -40,7 +40,7 @@ public sealed class ClamAvManager
     {
         var dirs = new System.Collections.Generic.List<string>();
         if (!string.IsNullOrEmpty(_cfg.EngineDir)) dirs.Add(_cfg.EngineDir!);
-        dirs.Add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "ITGarteFen Security Free", "engine"));
+        dirs.Add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "IxnoDex Security Free", "engine"));
         foreach (var d in dirs)
         {
             if (!Directory.Exists(d)) continue;

@@ -349,7 +349,7 @@ public static class ServiceInstaller
         // HTTPS-binding 443 + block-page certificaat (HTTPS-blokkering) uit LocalMachine\My
         try { CertHelper.Unbind443(); } catch { }
         // Only certificates whose subject exactly matches the block-page name are removed.
-        try { using var st = new X509Store(StoreName.My, StoreLocation.LocalMachine); st.Open(OpenFlags.ReadWrite); foreach (var old in st.Certificates) if (old.Subject == "CN=IxnoDex Security Blokkering") st.Remove(old); st.Close(); } catch { }
+        try { using var st = new X509Store(StoreName.My, StoreLocation.LocalMachine); st.Open(OpenFlags.ReadWrite); foreach (var old in st.Certificates) if (old.Subject == "CN=ITGarteFen Security Blokkering") st.Remove(old); st.Close(); } catch { }
     }
     private static int Install()
     {
@@ -402,7 +402,7 @@ public static class StatusWriter
     {
         try
         {
-            var r = new { ts = DateTime.UtcNow.ToString("o"), filesScanned, threats, durationMs, scanner = "ClamAV" };
+            var r = new { scannedAt = DateTime.UtcNow.ToString("o"), filesScanned, threats, durationMs, scanner = "ClamAV" };
             File.WriteAllText(Path.Combine(AgentConfig.DataDir, "scan-result.json"), System.Text.Json.JsonSerializer.Serialize(r, AgentConfig.JsonOpts));
         }
         catch { }

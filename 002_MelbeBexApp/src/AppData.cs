@@ -80,7 +80,7 @@ public static class AppData
         var s = ReadJson("realtime-status.json");
         // GetInt32 throws for numbers outside the int range, and that exception is not caught
         // here.
-        return s is { } e && e.TryGetProperty("filesChecked", out var c) && c.ValueKind == JsonValueKind.Number
+        return s is { } e && e.TryGetProperty("checked", out var c) && c.ValueKind == JsonValueKind.Number
             ? c.GetInt32() : 0;
     }
 

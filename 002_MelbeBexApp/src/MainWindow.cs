@@ -942,9 +942,7 @@ public sealed class MainWindow : Window
         var name = AppData.Cfg("name", Environment.MachineName);
         var email = AppData.Cfg("email", ""); if (string.IsNullOrEmpty(email)) email = "—";
         var agent = AppData.Cfg("agentId", "");
-        // "activeplus" is not in this list, so it gets the upgrade footer and the license mail
-        // subject.
-        bool aboutPlus = _ed.ToLowerInvariant() is "active" or "plus" or "trial";
+        bool aboutPlus = _ed.ToLowerInvariant() is "active" or "activeplus" or "plus" or "trial";
 
         // Over-kaart (embleem + nuttige info)
         var aboutCard = Card();
