@@ -6,7 +6,7 @@
 set -euo pipefail
 stubs=$(cd "$(dirname "$0")" && pwd)
 top=$(dirname "$stubs")
-run=${RUN_DIR:-$stubs/run}
+run=$stubs/run
 dotnet build "$top/MelbeBex.sln" -v q -nologo
 mkdir -p "$run/drivers/etc" "$run/C:\\/Users/Gebruiker/"{Desktop,Documents,Downloads}
 touch "$run/drivers/etc/hosts"
