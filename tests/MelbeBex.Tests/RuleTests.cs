@@ -58,7 +58,7 @@ public class RuleTests
         s.Put("blocklist.json", "{\"entries\":[{\"scope\":\"domain\",\"value\":\"HTTPS://Evil.Example:8443/pad?q=1\"},{\"value\":\" bad.example:8080/x \"},"
             + "{\"scope\":\"ip\",\"value\":\"198.51.100.0/24\"},{\"scope\":\"ip\",\"value\":\"1.2.3.4 & net stop\"}]}");
         s.Put("adfilter.json", "{\"enabled\":false,\"domains\":[\"ads.example\"]}");
-        File.WriteAllText(Path.Combine(s.Work, "drivers", "etc", "hosts"), "127.0.0.2 intranet\r\n# >>> IxnoDex Security blocklist >>>\r\n0.0.0.0 oud.example\r\n"
+        File.WriteAllText(s.HostsPath, "127.0.0.2 intranet\r\n# >>> IxnoDex Security blocklist >>>\r\n0.0.0.0 oud.example\r\n"
             + "# <<< IxnoDex Security blocklist <<<\r\n127.0.0.3 nas\r\n# >>> IxnoDex Security ads >>>\r\n0.0.0.0 ads.example\r\n# <<< IxnoDex Security ads <<<\r\n");
         await new BlocklistManager(AgentConfig.Load()).ApplyAsync();
         var h = s.Hosts;

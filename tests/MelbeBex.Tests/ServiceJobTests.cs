@@ -1,4 +1,3 @@
-using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -11,8 +10,6 @@ namespace MelbeBex.Tests;
 /// <summary>The service's jobs, through the Worker as the host runs it, against the stand-ins.</summary>
 public class ServiceJobTests
 {
-    static string Hosts(Stage s) => Path.Combine(s.Work, "drivers", "etc", "hosts");
-
     [Fact]
     public void Version_is_printed_and_ensure_config_keeps_an_existing_config()
     {
@@ -36,7 +33,7 @@ public class ServiceJobTests
     public void Install_registers_the_service_and_uninstall_removes_it_with_its_hosts_blocks_and_firewall_rules()
     {
         using var s = new Stage();
-        File.WriteAllText(Hosts(s), "127.0.0.1 localhost\r\n# >>> IxnoDex Security blocklist >>>\r\n0.0.0.0 x.example\r\n# <<< IxnoDex Security blocklist <<<\r\n"
+        File.WriteAllText(s.HostsPath, "127.0.0.1 localhost\r\n# >>> IxnoDex Security blocklist >>>\r\n0.0.0.0 x.example\r\n# <<< IxnoDex Security blocklist <<<\r\n"
             + "# >>> IxnoDex Security ads >>>\r\n0.0.0.0 ads.example\r\n# <<< IxnoDex Security ads <<<\r\n");
         Assert.Equal(0, ServiceInstaller.Run(new[] { "--install" }));
         Assert.Equal(0, ServiceInstaller.Run(new[] { "--uninstall" }));

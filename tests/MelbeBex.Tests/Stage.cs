@@ -37,7 +37,7 @@ public sealed class Stage : IDisposable
         if (Directory.Exists(AgentConfig.DataDir)) Directory.Move(AgentConfig.DataDir, Aside);
         Environment.CurrentDirectory = Work;
         Directory.CreateDirectory(Path.Combine(Work, "drivers", "etc"));
-        File.WriteAllText(Path.Combine(Work, "drivers", "etc", "hosts"), "127.0.0.1 localhost\r\n");
+        File.WriteAllText(HostsPath, "127.0.0.1 localhost\r\n");
         Desktop = Path.Combine(Work, @"C:\", "Users", "Tester", "Desktop");
         foreach (var d in new[] { "Desktop", "Documents", "Downloads" }) Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(Desktop)!, d));
         Data = Path.Combine(Work, "serverdata");
@@ -152,7 +152,8 @@ public sealed class Stage : IDisposable
 
     public static string ServiceLog => Read(Path.Combine(AgentConfig.DataDir, "service.log"));
     public string HostCalls => Read(Path.Combine(Work, "host-calls.log"));
-    public string Hosts => Read(Path.Combine(Work, "drivers", "etc", "hosts"));
+    public string HostsPath => Path.Combine(Work, "drivers", "etc", "hosts");
+    public string Hosts => Read(HostsPath);
 
     public List<JsonNode> Posts(string path)
     {
