@@ -41,9 +41,10 @@ public sealed class Stage : IDisposable
         Desktop = Path.Combine(Work, @"C:\", "Users", "Tester", "Desktop");
         foreach (var d in new[] { "Desktop", "Documents", "Downloads" }) Directory.CreateDirectory(Path.Combine(Path.GetDirectoryName(Desktop)!, d));
         Data = Path.Combine(Work, "serverdata");
-        foreach (var f in Directory.GetFiles(Path.Combine(Repo, "stubs", "data"), "*", SearchOption.AllDirectories))
+        var shipped = Path.Combine(Repo, "stubs", "data");
+        foreach (var f in Directory.GetFiles(shipped, "*", SearchOption.AllDirectories))
         {
-            var to = Path.Combine(Data, Path.GetRelativePath(Path.Combine(Repo, "stubs", "data"), f));
+            var to = Path.Combine(Data, Path.GetRelativePath(shipped, f));
             Directory.CreateDirectory(Path.GetDirectoryName(to)!);
             File.Copy(f, to);
         }
