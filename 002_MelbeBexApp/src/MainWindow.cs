@@ -939,7 +939,7 @@ public sealed class MainWindow : Window
     UIElement Tab4()
     {
         var root = new StackPanel();
-        var name = AppData.Cfg("name", Environment.MachineName);
+        var name = AppData.Cfg("name", ""); if (string.IsNullOrEmpty(name)) name = Environment.MachineName;
         var email = AppData.Cfg("email", ""); if (string.IsNullOrEmpty(email)) email = "—";
         var agent = AppData.Cfg("agentId", "");
         bool aboutPlus = _ed.ToLowerInvariant() is "active" or "activeplus" or "plus" or "trial";
