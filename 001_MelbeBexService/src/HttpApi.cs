@@ -17,6 +17,8 @@ public sealed class HttpApi : IDisposable
         // The trailing slash is trimmed so that paths starting with "/" join without "//".
         _base = cfg.ServerUrl.TrimEnd('/');
         var handler = new HttpClientHandler();
+        if (cfg.AllowInsecureTls)
+            handler.ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator;
         _http = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(120) };
         _http.DefaultRequestHeaders.UserAgent.ParseAdd("MelbeBexFree/0.5.15");
     }

@@ -11,7 +11,7 @@ public sealed class ServerClient
     {
         _base = AppData.Cfg("serverUrl", "https://rmm.example").TrimEnd('/');
         var h = new HttpClientHandler();
-        if (AppData.Cfg("allowInsecureTls", "") == "True" || AppData.Cfg("allowInsecureTls", "") == "true")
+        if (AppData.ReadJson("config.json") is { } c && c.TryGetProperty("allowInsecureTls", out var t) && t.ValueKind == JsonValueKind.True)
             h.ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator;
         _http = new HttpClient(h) { Timeout = TimeSpan.FromSeconds(12) };
     }
