@@ -16,9 +16,9 @@ public static class Program
     {
         // Verborgen: --make-ico <pad> rendert het logo-embleem naar een multi-size .ico.
         if (args.Length >= 2 && args[0] == "--make-ico") { MakeIco(args[1]); return; }
-        // The named global mutex allows one instance across all sessions; a second start exits at
-        // once.
-        using var mutex = new System.Threading.Mutex(true, "Global\\MelbeBexFreeApp", out var created);
+        // The named session-local mutex allows one instance per session; a second start in the same
+        // session exits at once.
+        using var mutex = new System.Threading.Mutex(true, "Local\\MelbeBexFreeApp", out var created);
         if (!created) return; // app draait al
         // Explicit shutdown keeps the app alive when the window is hidden to the tray.
         var app = new System.Windows.Application { ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown };
