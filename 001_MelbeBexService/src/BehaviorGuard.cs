@@ -159,7 +159,7 @@ namespace MelbeBex.Service
                 {
                     try
                     {
-                        var pr = Process.GetProcessById(pid);
+                        using var pr = Process.GetProcessById(pid);
                         // Checked by name and PID only, and the name check is exact. Any process
                         // whose name is not in the list can be ended.
                         if (!IsKillable(pr)) continue;

@@ -142,8 +142,10 @@ public sealed class BlockPageServer : IDisposable
                 ctx.Response.StatusCode = 200;
                 ctx.Response.ContentType = "text/html; charset=utf-8";
                 ctx.Response.ContentLength64 = bytes.Length;
-                await ctx.Response.OutputStream.WriteAsync(bytes, ct);
-                ctx.Response.OutputStream.Close();
+                // A write that fails, for example because the client went away, aborts the
+                // response so its connection is released.
+                try { await ctx.Response.OutputStream.WriteAsync(bytes, ct); ctx.Response.OutputStream.Close(); }
+                catch { ctx.Response.Abort(); throw; }
             }
             catch { if (ct.IsCancellationRequested) break; }
         }
@@ -284,7 +286,7 @@ public static class CertHelper
         {
             var psi = new System.Diagnostics.ProcessStartInfo("netsh", args)
             { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
-            var p = System.Diagnostics.Process.Start(psi); if (p == null) return -1;
+            using var p = System.Diagnostics.Process.Start(psi); if (p == null) return -1;
             // Waits at most 15 s. If netsh is still running, reading ExitCode throws and the catch
             // returns -1.
             p.WaitForExit(15000); return p.ExitCode;

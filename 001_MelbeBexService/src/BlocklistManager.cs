@@ -120,12 +120,12 @@ namespace MelbeBex.Service
                 for (int attempt = 0; attempt < 6; attempt++)
                 {
                     // Up to 6 tries with 350 ms pauses, about 2 s in all. If every try fails, the
-                    // file is left unchanged and nothing is logged.
+                    // file is left unchanged and the last error is logged below.
                     try { File.WriteAllText(HostsFile, finalText); break; }
-                    catch { System.Threading.Thread.Sleep(350); }
+                    catch when (attempt < 5) { System.Threading.Thread.Sleep(350); }
                 }
                 // DNS-cache flushen zodat nieuwe/verwijderde domeinen DIRECT effect hebben.
-                try { var fl = new ProcessStartInfo("ipconfig", "/flushdns") { UseShellExecute = false, CreateNoWindow = true }; System.Diagnostics.Process.Start(fl)?.WaitForExit(5000); } catch { }
+                try { var fl = new ProcessStartInfo("ipconfig", "/flushdns") { UseShellExecute = false, CreateNoWindow = true }; using var p = System.Diagnostics.Process.Start(fl); p?.WaitForExit(5000); } catch { }
             }
             catch (Exception ex) { Log.Write("hosts bijwerken mislukt: " + ex.Message); }
         }
@@ -165,7 +165,7 @@ namespace MelbeBex.Service
                 // Output is redirected but never read. A large output could fill the pipe, and
                 // WaitForExit would then time out after 15 s.
                 var psi = new ProcessStartInfo("netsh", args) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
-                System.Diagnostics.Process.Start(psi)?.WaitForExit(15000);
+                using var p = System.Diagnostics.Process.Start(psi); p?.WaitForExit(15000);
             }
             catch { }
         }

@@ -58,7 +58,7 @@ public static class DefenderManager
                 RedirectStandardOutput = true,
                 CreateNoWindow = true,
             };
-            var p = Process.Start(psi); if (p == null) return "";
+            using var p = Process.Start(psi); if (p == null) return "";
             // Standard output is read to the end before waiting, so a full pipe cannot block the
             // child process.
             var o = p.StandardOutput.ReadToEnd();

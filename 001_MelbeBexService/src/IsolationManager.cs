@@ -33,25 +33,27 @@ public static class IsolationManager
                 // Resolve the server before the block policy goes on, because afterwards the
                 // lookup could already be blocked.
                 var ips = ResolveRmm(cfg);
-                Netsh("advfirewall set allprofiles firewallpolicy blockinbound,blockoutbound");
+                var ok = Netsh("advfirewall set allprofiles firewallpolicy blockinbound,blockoutbound");
                 // With no IPv4 address resolved, only DNS and DHCP stay open and the management
                 // server is unreachable.
                 if (ips.Length > 0)
                 {
                     var remote = string.Join(",", ips);
-                    Netsh($"advfirewall firewall add rule name=\"IxnoDex-Isolation-RMM-Out\" dir=out action=allow remoteip={remote}");
-                    Netsh($"advfirewall firewall add rule name=\"IxnoDex-Isolation-RMM-In\" dir=in action=allow remoteip={remote}");
+                    ok &= Netsh($"advfirewall firewall add rule name=\"IxnoDex-Isolation-RMM-Out\" dir=out action=allow remoteip={remote}");
+                    ok &= Netsh($"advfirewall firewall add rule name=\"IxnoDex-Isolation-RMM-In\" dir=in action=allow remoteip={remote}");
                 }
-                Netsh("advfirewall firewall add rule name=\"IxnoDex-Isolation-DNS-Udp\" dir=out action=allow protocol=UDP remoteport=53");
-                Netsh("advfirewall firewall add rule name=\"IxnoDex-Isolation-DNS-Tcp\" dir=out action=allow protocol=TCP remoteport=53");
-                Netsh("advfirewall firewall add rule name=\"IxnoDex-Isolation-DHCP\" dir=out action=allow protocol=UDP remoteport=67");
+                ok &= Netsh("advfirewall firewall add rule name=\"IxnoDex-Isolation-DNS-Udp\" dir=out action=allow protocol=UDP remoteport=53");
+                ok &= Netsh("advfirewall firewall add rule name=\"IxnoDex-Isolation-DNS-Tcp\" dir=out action=allow protocol=TCP remoteport=53");
+                ok &= Netsh("advfirewall firewall add rule name=\"IxnoDex-Isolation-DHCP\" dir=out action=allow protocol=UDP remoteport=67");
+                if (!ok) throw new InvalidOperationException("netsh weigerde een isolatie-opdracht");
                 Log.Write("APPARAAT GEÏSOLEERD — alleen RMM (" + (ips.Length > 0 ? string.Join(",", ips) : "?") + ") + DNS toegestaan");
             }
             else
             {
                 // Switching off restores the policy to block inbound and allow outbound for all
                 // profiles.
-                Netsh("advfirewall set allprofiles firewallpolicy blockinbound,allowoutbound");
+                if (!Netsh("advfirewall set allprofiles firewallpolicy blockinbound,allowoutbound"))
+                    throw new InvalidOperationException("netsh weigerde een isolatie-opdracht");
                 Log.Write("Netwerk-isolatie opgeheven");
             }
             _state = on;
@@ -75,19 +77,19 @@ public static class IsolationManager
     }
 
     /// <summary>
-    /// Failures are swallowed and the exit code is never read, so a rule that netsh rejects goes
-    /// unnoticed here.
+    /// True only when netsh ran and exited with 0; the delete commands ignore the result, because
+    /// deleting a rule that does not exist fails too.
     /// </summary>
-    private static void Netsh(string args)
+    private static bool Netsh(string args)
     {
         try
         {
-            var p = Process.Start(new ProcessStartInfo("netsh.exe", args)
+            using var p = Process.Start(new ProcessStartInfo("netsh.exe", args)
             { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true });
             // Waits at most 8 s per call; a netsh that hangs keeps running while the next command
-            // starts.
-            p?.WaitForExit(8000);
+            // starts, and counts as failed.
+            return p != null && p.WaitForExit(8000) && p.ExitCode == 0;
         }
-        catch { }
+        catch { return false; }
     }
 }

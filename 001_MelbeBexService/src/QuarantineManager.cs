@@ -56,8 +56,8 @@ public sealed class QuarantineManager
     }
 
     /// <summary>
-    /// The .json is deleted even when no blob is found, so the item drops out of List while
-    /// returning true.
+    /// Without a blob or an original path nothing is restored: the .json stays and false is
+    /// returned.
     /// </summary>
     public bool Restore(string id)
     {
@@ -72,6 +72,7 @@ public sealed class QuarantineManager
                 Directory.CreateDirectory(Path.GetDirectoryName(meta!.Original!)!);
                 File.Move(blob, meta.Original!, true);
             }
+            else return false;
             File.Delete(json);
             Log.Write("Quarantaine teruggezet: " + meta?.Original);
             return true;

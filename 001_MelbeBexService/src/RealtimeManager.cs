@@ -93,10 +93,10 @@ public sealed class RealtimeManager : IDisposable
     private void OnRenamed(object s, RenamedEventArgs e) { if (!string.IsNullOrEmpty(e.FullPath)) _seen[e.FullPath] = DateTime.UtcNow; }
 
     /// <summary>
-    /// A plain prefix test; a sibling folder whose name begins with a mail root also counts as
-    /// mail.
+    /// A prefix test on the mail root plus a separator, so a sibling folder whose name begins
+    /// with a mail root does not count as mail.
     /// </summary>
-    private bool IsMail(string path) { foreach (var r in _mailRoots) if (path.StartsWith(r, StringComparison.OrdinalIgnoreCase)) return true; return false; }
+    private bool IsMail(string path) { foreach (var r in _mailRoots) if (path.StartsWith(Path.EndsInDirectorySeparator(r) ? r : r + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return true; return false; }
 
     private async Task Loop(CancellationToken ct)
     {
@@ -187,7 +187,9 @@ public sealed class RealtimeManager : IDisposable
 
     public void Stop()
     {
-        try { _cts?.Cancel(); } catch { }
+        // The loop is awaited after the cancel, so a refresh or scan in progress never runs
+        // alongside the clearing below or a loop of a later Start.
+        try { _cts?.Cancel(); _loop?.Wait(); } catch { }
         // Watchers are disabled before Dispose, so no further events fill _seen during shutdown.
         foreach (var w in _watchers) { try { w.EnableRaisingEvents = false; w.Dispose(); } catch { } }
         // Clearing _watched lets a later Start build every watcher again; _seen and _macroSeen are

@@ -20,6 +20,7 @@ public sealed class ScanEngine(ClamAvManager clam)
         var scan = _clam.FindTool("clamdscan.exe");
         if (scan == null || !File.Exists(ConfPath)) return new ScanResult(hits, 0);
         var list = Path.Combine(AgentConfig.DataDir, "scan-filelist.txt");
+        var ran = false;
         try
         {
             // The file list is passed through a temp file instead of arguments, so large lists are
@@ -29,8 +30,8 @@ public sealed class ScanEngine(ClamAvManager clam)
             var psi = new ProcessStartInfo(scan, $"--config-file=\"{ConfPath}\" --infected --file-list=\"{list}\"")
             { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true };
             using var p = Process.Start(psi);
-            // If the process did not start, all files still count as scanned with zero hits.
-            if (p == null) return new ScanResult(hits, files.Count);
+            // If the process did not start, no file counts as scanned.
+            if (p == null) return new ScanResult(hits, 0);
             // Both pipes are drained concurrently before WaitForExit; reading them after the wait
             // can deadlock once a pipe buffer fills.
             var outT = p.StandardOutput.ReadToEndAsync(); var errT = p.StandardError.ReadToEndAsync();
@@ -43,11 +44,14 @@ public sealed class ScanEngine(ClamAvManager clam)
                 var m = Regex.Match(line, @"^(.*):\s+(.+)\s+FOUND\s*$");
                 if (m.Success) hits.Add(new ScanHit(m.Groups[1].Value.Trim(), m.Groups[2].Value.Trim()));
             }
+            // Exit code 2 with clamd unreachable means that no file was scanned.
+            ran = p.ExitCode != 2 || _clam.IsClamdAlive();
         }
         catch (Exception ex) { Log.Write("scan-fout (lijst): " + ex.Message); }
         finally { try { File.Delete(list); } catch { } }
-        // The scanned count is the number of listed files, not clamdscan's own count.
-        return new ScanResult(hits, files.Count);
+        // The scanned count is the number of listed files, not clamdscan's own count, and 0 when
+        // the scan failed.
+        return new ScanResult(hits, ran ? files.Count : 0);
     }
 
     public ScanResult ScanPath(string path)
@@ -55,7 +59,7 @@ public sealed class ScanEngine(ClamAvManager clam)
         var hits = new List<ScanHit>();
         var scanned = 0;
         var scan = _clam.FindTool("clamdscan.exe");
-        if (scan == null || !File.Exists(ConfPath)) return new ScanResult(hits, 0);
+        if (scan == null || !File.Exists(ConfPath)) return new ScanResult(hits, -1);
         try
         {
             var psi = new ProcessStartInfo(scan)
@@ -65,7 +69,7 @@ public sealed class ScanEngine(ClamAvManager clam)
             psi.ArgumentList.Add("--multiscan");
             psi.ArgumentList.Add(path);
             using var p = Process.Start(psi);
-            if (p == null) return new ScanResult(hits, 0);
+            if (p == null) return new ScanResult(hits, -1);
             var outT = p.StandardOutput.ReadToEndAsync(); var errT = p.StandardError.ReadToEndAsync();
             p.WaitForExit(); // volledige scan van alle bestanden, niet op tijd afbreken
             var output = outT.GetAwaiter().GetResult() + "\n" + errT.GetAwaiter().GetResult();
@@ -78,10 +82,12 @@ public sealed class ScanEngine(ClamAvManager clam)
                 var f = Regex.Match(line, @"Scanned files:\s*(\d+)");
                 if (f.Success && int.TryParse(f.Groups[1].Value, out var n)) scanned += n;
             }
+            // Exit code 2 with clamd unreachable means that the scan did not run.
+            if (p.ExitCode == 2 && !_clam.IsClamdAlive()) scanned = -1;
         }
-        catch (Exception ex) { Log.Write("scan-fout: " + ex.Message); }
+        catch (Exception ex) { Log.Write("scan-fout: " + ex.Message); scanned = -1; }
         // Scanned stays 0 when no summary line was parsed; the caller then falls back to counting
-        // files itself.
+        // files itself. It is -1 when the scan did not run.
         return new ScanResult(hits, scanned);
     }
 }
@@ -122,8 +128,9 @@ public sealed class ScanManager(AgentConfig cfg, ScanEngine engine)
             var unique = roots.Distinct().ToArray();
             Log.Write("Volledige scan gestart: " + string.Join(", ", unique));
             // Each root is scanned separately; when clamdscan reported no count, the files under
-            // the root are counted by walking the tree instead.
-            foreach (var r in unique) { var res = _engine.ScanPath(r); scanned += res.Scanned > 0 ? res.Scanned : CountFiles(r); Handle(res); }
+            // the root are counted by walking the tree instead. A root whose scan did not run
+            // counts no files.
+            foreach (var r in unique) { var res = _engine.ScanPath(r); scanned += res.Scanned > 0 ? res.Scanned : res.Scanned == 0 ? CountFiles(r) : 0; Handle(res); }
         }
         else
         {
@@ -179,7 +186,7 @@ public sealed class SelfUpdateManager
         using var api = new HttpApi(_cfg);
         try
         {
-            var doc = await api.GetAsync("/brilelia/freeapp/manifest.json"); if (doc == null) return false;
+            using var doc = await api.GetAsync("/brilelia/freeapp/manifest.json"); if (doc == null) return false;
             if (!doc.RootElement.TryGetProperty("svcVersion", out var wv)) return false;
             // Equal to the built-in version means nothing to do; any other non-empty value, older
             // or newer, proceeds to verification.

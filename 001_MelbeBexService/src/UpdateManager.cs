@@ -17,7 +17,7 @@ public sealed class UpdateManager
         using var api = new HttpApi(_cfg);
         try
         {
-            var manifestDoc = await api.GetAsync("/brilelia/clamav/manifest.json");
+            using var manifestDoc = await api.GetAsync("/brilelia/clamav/manifest.json");
             if (manifestDoc is null) return;
             if (!manifestDoc.RootElement.TryGetProperty("db", out var db)) return;
 
@@ -113,7 +113,7 @@ public sealed class UpdateManager
         using var api = new HttpApi(_cfg);
         try
         {
-            var doc = await api.GetAsync("/brilelia/clamav/customdb/manifest.json");
+            using var doc = await api.GetAsync("/brilelia/clamav/customdb/manifest.json");
             if (doc is null) return;
             if (!doc.RootElement.TryGetProperty("dbs", out var dbs) || dbs.ValueKind != JsonValueKind.Array)
                 return;
@@ -149,18 +149,20 @@ public sealed class UpdateManager
     }
 
     /// <summary>Engine-update: noemt het manifest een andere engine-versie, dan wordt de
-    /// ClamAV-build (zip) opgehaald, clamd gestopt (dll-locking) en de zip in de engine-map
-    /// uitgepakt.</summary>
+    /// ClamAV-build (zip) opgehaald, tegen de SHA-256 uit het manifest gecontroleerd, clamd
+    /// gestopt (dll-locking) en de zip in de engine-map uitgepakt.</summary>
     public async Task<bool> UpdateEngineAsync()
     {
         using var api = new HttpApi(_cfg);
+        string? tmp = null;
         try
         {
-            var doc = await api.GetAsync("/brilelia/clamav/manifest.json");
+            using var doc = await api.GetAsync("/brilelia/clamav/manifest.json");
             if (doc is null || !doc.RootElement.TryGetProperty("engine", out var eng)
                 || eng.ValueKind != JsonValueKind.Object) return false;
             var want = eng.TryGetProperty("version", out var v) ? v.GetString() : null;
             if (string.IsNullOrEmpty(want)) return false;
+            var sha = eng.TryGetProperty("sha256", out var sh) ? sh.GetString() : null;
             var dir = !string.IsNullOrEmpty(_cfg.EngineDir) && Directory.Exists(_cfg.EngineDir)
                 ? _cfg.EngineDir
                 : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "IxnoDex Security Free", "engine");
@@ -176,7 +178,10 @@ public sealed class UpdateManager
             Directory.CreateDirectory(dir);
             var zip = await api.GetBytesAsync("/brilelia/clamav/engine.zip");
             if (zip is null || zip.Length == 0) return false;
-            var tmp = Path.Combine(Path.GetTempPath(), "brilelia-engine-update.zip");
+            // Alleen een zip waarvan de SHA-256 gelijk is aan die uit het manifest wordt uitgepakt.
+            if (!string.Equals(Convert.ToHexString(SHA256.HashData(zip)), sha, StringComparison.OrdinalIgnoreCase))
+            { Log.Write("Engine-update GEWEIGERD: SHA-256 van engine.zip komt niet overeen met het manifest."); return false; }
+            tmp = Path.Combine(Path.GetTempPath(), "brilelia-engine-update.zip");
             File.WriteAllBytes(tmp, zip);
             foreach (var p in System.Diagnostics.Process.GetProcessesByName("clamd"))
             {
@@ -187,11 +192,11 @@ public sealed class UpdateManager
             var found = Directory.GetFiles(dir, "clamscan.exe", SearchOption.AllDirectories).FirstOrDefault();
             if (found is null) { Log.Write("engine-update: clamscan niet gevonden na uitpakken"); return false; }
             _cfg.EngineVersion = want; _cfg.EnginePath = found; _cfg.EngineDir = dir; _cfg.Save();
-            try { File.Delete(tmp); } catch { }
             Log.Write("Engine bijgewerkt naar " + want);
             return true;
         }
         catch (Exception ex) { Log.Write("engine update mislukt: " + ex.Message); return false; }
+        finally { try { if (tmp != null) File.Delete(tmp); } catch { } }
     }
 
     /// <summary>Leest de versie uit de cvd-/cld-header: "ClamAV-VDB:dag maand jaar:VERSIE:..:handtekening:...".</summary>

@@ -26,9 +26,11 @@ public sealed class UsbScanManager
                 catch { }
                 if (!_first && cfg.Feature("usbScan", true))
                 {
-                    foreach (var root in now)
-                        if (!_seen.Contains(root))
-                            ScanDrive(cfg, root);
+                    // A drive that could not be scanned yet is not recorded as seen, so the next
+                    // poll tries it again.
+                    foreach (var root in now.ToList())
+                        if (!_seen.Contains(root) && !ScanDrive(cfg, root))
+                            now.Remove(root);
                 }
                 _seen.Clear();
                 foreach (var r in now) _seen.Add(r);
@@ -41,9 +43,9 @@ public sealed class UsbScanManager
 
     private int _busy;
 
-    private void ScanDrive(AgentConfig cfg, string root)
+    private bool ScanDrive(AgentConfig cfg, string root)
     {
-        if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0) return; // er loopt al een scan
+        if (Interlocked.CompareExchange(ref _busy, 1, 0) != 0) return false; // er loopt al een scan
         _ = Task.Run(() =>
         {
             try
@@ -69,5 +71,6 @@ public sealed class UsbScanManager
             catch (Exception ex) { Log.Write("usb-scan-run fout: " + ex.Message); }
             finally { Interlocked.Exchange(ref _busy, 0); }
         });
+        return true;
     }
 }

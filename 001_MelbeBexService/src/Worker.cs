@@ -28,9 +28,9 @@ public sealed class Worker : BackgroundService
     /// UI en de systeemvakindicator lopen terwijl hij scant. Hetzelfde pad voor geplande en
     /// handmatige scans.
     /// </summary>
-    private void LaunchScan(ClamAvManager clam, bool full = false)
+    private bool LaunchScan(ClamAvManager clam, bool full = false)
     {
-        if (Interlocked.CompareExchange(ref _scanBusy, 1, 0) != 0) return;  // er loopt al een scan
+        if (Interlocked.CompareExchange(ref _scanBusy, 1, 0) != 0) return false;  // er loopt al een scan
         _ = Task.Run(() =>
         {
             try
@@ -46,6 +46,7 @@ public sealed class Worker : BackgroundService
                 Interlocked.Exchange(ref _scanBusy, 0);
             }
         });
+        return true;
     }
 
     protected override async Task ExecuteAsync(CancellationToken ct)
@@ -118,7 +119,7 @@ public sealed class Worker : BackgroundService
                     }).ToList()
                 };
 
-                var r = await api.PostJsonAsync("/api/antivirus/free/agents/quarantine-sync", Record());
+                using var r = await api.PostJsonAsync("/api/antivirus/free/agents/quarantine-sync", Record());
                 if (r != null && _cfg.Feature("isolate", true) &&
                     r.RootElement.TryGetProperty("isolate", out var iso))
                     IsolationManager.Apply(iso.ValueKind == JsonValueKind.True, _cfg);
@@ -134,7 +135,7 @@ public sealed class Worker : BackgroundService
                         bool ok = op == "restore" ? q.Restore(id) : op == "delete" ? q.Remove(id) : false;
                         Log.Write($"Remote quarantaine-actie: {op} {id} -> {(ok ? "ok" : "mislukt")}");
                     }
-                    await api.PostJsonAsync("/api/antivirus/free/agents/quarantine-sync", Record());
+                    (await api.PostJsonAsync("/api/antivirus/free/agents/quarantine-sync", Record()))?.Dispose();
                 }
             }
             catch (Exception e) { Log.Write("quarantaine-sync fout: " + e.Message); }
@@ -212,9 +213,10 @@ public sealed class Worker : BackgroundService
             if (today != _ssDow) return;
         }
 
+        // Loopt er al een scan, dan blijft de dag open en probeert de volgende sync het opnieuw.
+        if (!LaunchScan(clam, _ssFull)) return;
         _lastScanDay = now.Date;
         Log.Write($"Geplande scan ({(_ssFull ? "volledig" : "snel")}) om {_ssTime} gestart");
-        LaunchScan(clam, _ssFull);
     }
 
     private async Task CommandLoop(CancellationToken ct)
@@ -294,7 +296,7 @@ public sealed class Worker : BackgroundService
             installedAt = _cfg.InstalledAt,
             status = DefenderManager.Status()     // Windows Defender-status (for conflict-waarschuwing)
         };
-        var r = await api.PostJsonAsync("/api/antivirus/free/register-agent", body);
+        using var r = await api.PostJsonAsync("/api/antivirus/free/register-agent", body);
         if (r == null || !r.RootElement.TryGetProperty("ok", out var okEl) || !okEl.GetBoolean())
         { Log.Write("Heartbeat MISLUKT"); return; }
 
@@ -311,7 +313,7 @@ public sealed class Worker : BackgroundService
         // Feature-matrix → lokale flags voor het opgeloste editie-niveau
         try
         {
-            var mx = await api.GetAsync("/api/antivirus/free/matrix");
+            using var mx = await api.GetAsync("/api/antivirus/free/matrix");
             if (mx != null && mx.RootElement.TryGetProperty("matrix", out var matrix))
             {
                 string lvl = (edition ?? "free").ToLowerInvariant() switch
@@ -344,7 +346,7 @@ public sealed class Worker : BackgroundService
         // Portaalbeheerd scan-schema (geplande dagelijkse scan)
         try
         {
-            var fc = await api.GetAsync("/api/antivirus/free/config");
+            using var fc = await api.GetAsync("/api/antivirus/free/config");
             if (fc != null && fc.RootElement.TryGetProperty("config", out var conf) &&
                 conf.TryGetProperty("scheduledScan", out var ss))
             {
@@ -360,7 +362,7 @@ public sealed class Worker : BackgroundService
         // Portaalbeheerde witte lijst (getekende handtekeningen / SHA-256 / paden)
         try
         {
-            var al = await api.GetAsync("/api/antivirus/free/allowlist");
+            using var al = await api.GetAsync("/api/antivirus/free/allowlist");
             if (al != null && al.RootElement.TryGetProperty("allowlist", out var lists))
             {
                 _cfg.AllowSignatures = StrList(lists, "signatures");

@@ -104,12 +104,14 @@ public sealed class ManagementServer : IDisposable
             Json(ctx, new JsonObject { ["threats"] = threats });
             return;
         }
-        else if (path == "/brilelia/clamav/engine.zip")
+        else if (path == "/brilelia/clamav/engine.zip") { Send(ctx, EngineZip(), "application/zip"); return; }
+        else if (path == "/brilelia/clamav/manifest.json" && File.Exists(Path.Combine(_data, "brilelia", "clamav", "manifest.json")))
         {
-            var zip = Path.Combine(Path.GetTempPath(), "stand-in-engine-" + Guid.NewGuid().ToString("N") + ".zip");
-            ZipFile.CreateFromDirectory(_engineDir, zip);
-            Send(ctx, File.ReadAllBytes(zip), "application/zip");
-            File.Delete(zip);
+            // The engine entry gets the SHA-256 of the engine.zip served here, unless the file names one.
+            var m = JsonNode.Parse(File.ReadAllText(Path.Combine(_data, "brilelia", "clamav", "manifest.json")))!;
+            if (m["engine"] is JsonObject eng && eng["sha256"] is null)
+                eng["sha256"] = Convert.ToHexString(SHA256.HashData(EngineZip())).ToLowerInvariant();
+            Json(ctx, m);
             return;
         }
         else if (path == "/brilelia/clamav/customdb/manifest.json")
@@ -124,6 +126,15 @@ public sealed class ManagementServer : IDisposable
         }
         else if (path.StartsWith("/brilelia/")) { Serve(ctx, path.TrimStart('/')); return; }
         ctx.Response.StatusCode = 404;
+    }
+
+    private byte[] EngineZip()
+    {
+        var zip = Path.Combine(Path.GetTempPath(), "stand-in-engine-" + Guid.NewGuid().ToString("N") + ".zip");
+        ZipFile.CreateFromDirectory(_engineDir, zip);
+        var bytes = File.ReadAllBytes(zip);
+        File.Delete(zip);
+        return bytes;
     }
 
     private void Serve(HttpListenerContext ctx, string rel)

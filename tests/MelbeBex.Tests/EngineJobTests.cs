@@ -19,7 +19,7 @@ public class EngineJobTests
     }
 
     [Fact]
-    public void Engine_update_unpacks_the_engine_and_clamd_starts_from_the_written_conf()
+    public async Task Engine_update_unpacks_the_engine_and_clamd_starts_from_the_written_conf_and_refuses_a_zip_with_another_sha256()
     {
         using var s = Online();
         var c = AgentConfig.Load();
@@ -31,6 +31,10 @@ public class EngineJobTests
         tcp.GetStream().Write("zPING\0"u8);
         var buf = new byte[16];
         Assert.StartsWith("PONG", Encoding.ASCII.GetString(buf, 0, tcp.GetStream().Read(buf)));
+        s.Put("brilelia/clamav/manifest.json", "{\"engine\":{\"version\":\"1.5\",\"sha256\":\"00\"},\"db\":{}}");
+        Assert.False(await new UpdateManager(AgentConfig.Load()).UpdateEngineAsync());
+        Assert.Equal("1.4-stand-in", AgentConfig.Load().EngineVersion);
+        Assert.Contains("Engine-update GEWEIGERD", Stage.ServiceLog);
     }
 
     [Fact]
@@ -61,7 +65,7 @@ public class EngineJobTests
     }
 
     [Fact]
-    public void Quick_scan_requested_by_the_app_writes_the_result_it_reads()
+    public void Quick_scan_requested_by_the_app_writes_the_result_it_reads_and_a_scan_without_clamd_counts_no_files()
     {
         using var s = Online(s =>
         {
@@ -76,6 +80,15 @@ public class EngineJobTests
         Assert.True(res.GetProperty("filesScanned").GetInt32() >= 1);
         Assert.False(File.Exists(Path.Combine(s.Desktop, "eicar.com")));
         Assert.Single(AppData.Quarantine());
+        s.StopWorker();
+        foreach (var p in System.Diagnostics.Process.GetProcessesByName("clamd")) { p.Kill(); p.WaitForExit(5000); }
+        File.WriteAllText(Path.Combine(s.Desktop, "notitie.txt"), "hallo");
+        var cfg = AgentConfig.Load();
+        foreach (var full in new[] { false, true })
+        {
+            Assert.True(Task.Run(() => new ScanManager(cfg, new ScanEngine(new ClamAvManager(cfg))).RunScan(full)).Wait(30000));
+            Assert.Equal(0, AppData.ReadJson("scan-result.json")!.Value.GetProperty("filesScanned").GetInt32());
+        }
     }
 
     [Fact]

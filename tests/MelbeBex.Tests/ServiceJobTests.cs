@@ -142,10 +142,22 @@ public class ServiceJobTests
     }
 
     [Fact]
-    public void Isolation_is_switched_on_and_off_by_the_portal()
+    public void Isolation_is_switched_on_and_off_by_the_portal_and_tried_again_after_netsh_refused_it()
     {
         using var s = new Stage();
         s.Put("isolate.flag", "");
+        var path = Environment.GetEnvironmentVariable("PATH");
+        var refusing = Directory.CreateDirectory(Path.Combine(s.Work, "refusing")).FullName;
+        File.WriteAllText(Path.Combine(refusing, "netsh.exe"), "#!/bin/sh\nexit 1\n");
+        File.SetUnixFileMode(Path.Combine(refusing, "netsh.exe"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        Environment.SetEnvironmentVariable("PATH", refusing + ":" + path);
+        try
+        {
+            s.StartWorker();
+            Assert.True(Stage.WaitFor(() => Stage.ServiceLog.Contains("isolatie fout")));
+        }
+        finally { Environment.SetEnvironmentVariable("PATH", path); }
+        s.StopWorker();
         s.StartWorker();
         Assert.True(Stage.WaitFor(() => s.HostCalls.Contains("firewallpolicy blockinbound,blockoutbound")));
         Assert.Contains("name=IxnoDex-Isolation-RMM-Out dir=out action=allow remoteip=127.0.0.1", s.HostCalls);
