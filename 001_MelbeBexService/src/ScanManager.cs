@@ -141,7 +141,7 @@ public sealed class ScanManager(AgentConfig cfg, ScanEngine engine)
         }
         sw.Stop();
         // schrijf scan-resultaat zodat de tray "Laatste scan" kan tonen
-        StatusWriter.WriteScanResult(scanned, threats, sw.ElapsedMilliseconds);
+        StatusWriter.WriteScanResult(scanned, threats, sw.ElapsedMilliseconds, full);
         Log.Write($"Scan klaar ({(full ? "volledig" : "snel")}): {scanned} bestand(en), {threats} detectie(s) in {sw.ElapsedMilliseconds} ms");
     }
     /// <summary>
@@ -405,11 +405,11 @@ public static class StatusWriter
         // round-trip format.
         try { File.WriteAllText(Path.Combine(AgentConfig.DataDir, file), "{\"running\":" + (running ? "true" : "false") + ",\"ts\":\"" + DateTime.UtcNow.ToString("o") + "\"}"); } catch { }
     }
-    public static void WriteScanResult(int filesScanned, int threats, long durationMs)
+    public static void WriteScanResult(int filesScanned, int threats, long durationMs, bool full)
     {
         try
         {
-            var r = new { scannedAt = DateTime.UtcNow.ToString("o"), filesScanned, threats, durationMs, scanner = "ClamAV" };
+            var r = new { scannedAt = DateTime.UtcNow.ToString("o"), filesScanned, threats, durationMs, scanner = "ClamAV", scope = full ? "full" : "quick" };
             File.WriteAllText(Path.Combine(AgentConfig.DataDir, "scan-result.json"), System.Text.Json.JsonSerializer.Serialize(r, AgentConfig.JsonOpts));
         }
         catch { }

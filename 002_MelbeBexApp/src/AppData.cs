@@ -133,33 +133,32 @@ public static class AppData
     }
 
     // Commands (bestanden naar de map waarvan de service leest).
-    public static void RequestScan(string scope = "quick")
-    { Touch("scan-request.json", JsonSerializer.Serialize(new { scope, ts = DateTime.UtcNow.ToString("o") })); }
+    public static bool RequestScan(string scope = "quick")
+    { return Touch("scan-request.json", JsonSerializer.Serialize(new { scope, ts = DateTime.UtcNow.ToString("o") })); }
 
-    public static void RequestSync() { Touch("sync-request.json", "{}"); }
+    public static bool RequestSync() { return Touch("sync-request.json", "{}"); }
 
-    public static void QuarantineAction(string op, string id)
-    { Touch("quarantine-action.json", JsonSerializer.Serialize(new { op, id })); }
+    public static bool QuarantineAction(string op, string id)
+    { return Touch("quarantine-action.json", JsonSerializer.Serialize(new { op, id })); }
 
-    public static void SetRealtime(bool on)
+    public static bool SetRealtime(bool on)
     {
         var flag = Path.Combine(DataDir, "realtime-off.flag");
-        // Turning on deletes the flag and turning off writes it; failures are swallowed, so the
-        // call may silently do nothing.
-        try { if (on) { if (File.Exists(flag)) File.Delete(flag); } else File.WriteAllText(flag, "off"); }
-        catch { }
+        // Turning on deletes the flag and turning off writes it; false when that failed.
+        try { if (on) { if (File.Exists(flag)) File.Delete(flag); } else File.WriteAllText(flag, "off"); return true; }
+        catch { return false; }
     }
 
     /// <summary>
     /// Each request overwrites the previous file of the same name, so a second request before the
-    /// service reads it replaces the first.
+    /// service reads it replaces the first. False when the file could not be written.
     /// </summary>
-    static void Touch(string file, string content)
+    static bool Touch(string file, string content)
     { 
         // The directory is created first so a request can be written before the service has ever
         // run.
-        try { Directory.CreateDirectory(DataDir); File.WriteAllText(Path.Combine(DataDir, file), content); } 
-        catch { } 
+        try { Directory.CreateDirectory(DataDir); File.WriteAllText(Path.Combine(DataDir, file), content); return true; } 
+        catch { return false; } 
     }
 }
 

@@ -163,11 +163,12 @@ public sealed class MainWindow : Window
             {
                 _pName = n.Name; _pContact = n.Contact; _pWebsite = n.Website; _pEmail = n.Email;
                 // The logo is only downloaded again when the URL changes; an empty or blank URL
-                // clears the logo.
+                // clears the logo. A failed download keeps the old logo and URL, so the next
+                // refresh tries again.
                 if (n.LogoUrl != _pLogoUrl)
                 {
-                    _pLogoUrl = n.LogoUrl;
-                    _pLogo = string.IsNullOrWhiteSpace(n.LogoUrl) ? null : await _srv.DownloadBytes(n.LogoUrl);
+                    var logo = string.IsNullOrWhiteSpace(n.LogoUrl) ? null : await _srv.DownloadBytes(n.LogoUrl);
+                    if (logo != null || string.IsNullOrWhiteSpace(n.LogoUrl)) { _pLogoUrl = n.LogoUrl; _pLogo = logo; }
                 }
             }
         }
@@ -234,7 +235,7 @@ public sealed class MainWindow : Window
         _scanStart = DateTime.Now; _scanPhase = "running"; _scanSeenBusy = false;
         _scanStatus = label + " bezig…";
         _scanSub = full ? "Volledige scan van alle schijven — dit kan lang duren…" : "Bezig met controleren van bestanden…";
-        AppData.RequestScan(full ? "full" : "quick");
+        if (!AppData.RequestScan(full ? "full" : "quick")) { _scanPhase = "idle"; Toast("Scanverzoek kon niet worden doorgegeven aan de service."); return; }
         // Switches to the first tab so the progress card built by Tab1 is visible, and rebuilds it
         // before the timer starts updating its text.
         _active = 0; RenderTabs();
@@ -249,7 +250,7 @@ public sealed class MainWindow : Window
         _scanStart = DateTime.Now; _scanPhase = "running"; _scanSeenBusy = false;
         _scanStatus = "Bescherming bijwerken…";
         _scanSub = "Bezig met verbinden en bijwerken…";
-        AppData.RequestSync();
+        if (!AppData.RequestSync()) { _scanPhase = "idle"; Toast("Bijwerkverzoek kon niet worden doorgegeven aan de service."); return; }
         _active = 0; RenderTabs();
         _scanTimer.Start();
     }
@@ -391,8 +392,8 @@ public sealed class MainWindow : Window
         var rtBtn = FlatBtn(_rtOn ? "Uitzetten" : "Aanzetten", false, () =>
         {
             bool want = !_rtOn;
-            AppData.SetRealtime(want);
-            Toast(want ? "Realtime bescherming wordt gestart…" : "Realtime bescherming wordt uitgezet…");
+            Toast(!AppData.SetRealtime(want) ? "Realtime bescherming kon niet worden omgezet."
+                : want ? "Realtime bescherming wordt gestart…" : "Realtime bescherming wordt uitgezet…");
             Refresh();
             // A second refresh after 2.8 s picks up the realtime state once the backend has had
             // time to switch; the immediate refresh may still see the old value.
@@ -421,7 +422,7 @@ public sealed class MainWindow : Window
         }
 
         // Detections with an unparsable timestamp are silently left out of the 24-hour count.
-        int today = _det.Count(d => { try { return (DateTime.Now - DateTime.Parse(d.Ts, null, System.Globalization.DateTimeStyles.RoundtripKind)).TotalHours <= 24; } catch { return false; } });
+        int today = _det.Count(d => { try { return (DateTime.Now - DateTime.Parse(d.Ts, null, System.Globalization.DateTimeStyles.RoundtripKind).ToLocalTime()).TotalHours <= 24; } catch { return false; } });
         var cards = new (string label, string big, string small)[] { ("Bedreigingen", _det.Count.ToString(), "totaal"), ("In quarantaine", _qua.Count.ToString(), "items"), ("Laatste 24u", today.ToString(), "detecties"), ("Definities", _defs >= 0 ? _defs.ToString("N0") : "—", _defs >= 0 ? "handtekeningen" : "nog niet geladen") };
         var cardsG = new UniformGrid { Rows = 1, Columns = 4 };
         for (int i = 0; i < 4; i++)
@@ -502,7 +503,8 @@ public sealed class MainWindow : Window
             // Duration is stored in milliseconds, e.g. 12345 shows as "12.3s".
             row.Children.Add(Stat((dur / 1000.0).ToString("0.0") + "s", "scanduur", Txt));
             lastp.Children.Add(row);
-            lastp.Children.Add(TB("Laatste scan: " + dt + "   ·   Snelle scan van Bureaublad, Documenten en Downloads.", 11, Muted));
+            bool wasFull = s.TryGetProperty("scope", out var sc) && sc.GetString() == "full";
+            lastp.Children.Add(TB("Laatste scan: " + dt + "   ·   " + (wasFull ? "Volledige scan van alle schijven." : "Snelle scan van Bureaublad, Documenten en Downloads."), 11, Muted));
             lastp.Children.Add(TB("Motor: ClamAV", 11, Muted));
         }
         else
@@ -562,10 +564,10 @@ public sealed class MainWindow : Window
             left.Children.Add(TB(it.Signature + "   ·   " + it.At, 10.5, Muted));
             left.Children.Add(TB(it.Original, 9.5, Muted));
             Grid.SetColumn(left, 0); g.Children.Add(left);
-            var restore = FlatBtn("Terugzetten", false, () => { AppData.QuarantineAction("restore", it.Id); Toast("Bestand teruggezet uit quarantaine."); After(1500, Refresh); });
+            var restore = FlatBtn("Terugzetten", false, () => { Toast(AppData.QuarantineAction("restore", it.Id) ? "Bestand teruggezet uit quarantaine." : "Verzoek kon niet worden doorgegeven aan de service."); After(1500, Refresh); });
             restore.Margin = M(8, 0, 8, 0); restore.Padding = new Thickness(10, 5, 10, 5); restore.VerticalAlignment = VerticalAlignment.Center;
             Grid.SetColumn(restore, 1); g.Children.Add(restore);
-            var del = FlatBtn("Verwijderen", false, () => { AppData.QuarantineAction("delete", it.Id); Toast("Bestand definitief verwijderd."); After(1500, Refresh); });
+            var del = FlatBtn("Verwijderen", false, () => { Toast(AppData.QuarantineAction("delete", it.Id) ? "Bestand definitief verwijderd." : "Verzoek kon niet worden doorgegeven aan de service."); After(1500, Refresh); });
             del.Padding = new Thickness(10, 5, 10, 5); del.VerticalAlignment = VerticalAlignment.Center;
             Grid.SetColumn(del, 2); g.Children.Add(del);
             row.Child = g;
@@ -701,7 +703,7 @@ public sealed class MainWindow : Window
         {
             try
             {
-                var dt = DateTime.Parse(d.Ts, null, System.Globalization.DateTimeStyles.RoundtripKind).Date;
+                var dt = DateTime.Parse(d.Ts, null, System.Globalization.DateTimeStyles.RoundtripKind).ToLocalTime().Date;
                 // Counts only dates from today back to 6 days ago; slot 6 is today, e.g. yesterday
                 // (diff 1) goes into slot 5. Future or older timestamps and unparsable ones are
                 // ignored.

@@ -51,7 +51,8 @@ public sealed class ServerClient
     public async Task<PartnerInfo?> Notices()
     {
         var j = await Get("/api/antivirus/free/notices");
-        if (j is { } e && e.TryGetProperty("notices", out var n) && n.TryGetProperty("partner", out var p))
+        if (j is { } e && e.TryGetProperty("notices", out var n) && n.ValueKind == JsonValueKind.Object
+            && n.TryGetProperty("partner", out var p) && p.ValueKind == JsonValueKind.Object)
             return new PartnerInfo(Str(p, "name"), Str(p, "contact"), Str(p, "logoUrl"), Str(p, "website"), Str(p, "email"));
         return null;
     }
