@@ -11,6 +11,8 @@ public sealed class ScanEngine(ClamAvManager clam)
 {
     private readonly ClamAvManager _clam = clam;
     private string ConfPath => Path.Combine(AgentConfig.DataDir, "clamd.conf");
+    // Exit code 2 with clamd unreachable means that the scan did not run.
+    private bool DidNotRun(Process p) => p.ExitCode == 2 && !_clam.IsClamdAlive();
 
     // Scan een door ons opgegeven lijst bestanden (snelle scan)
     public ScanResult ScanFileList(List<string> files)
@@ -44,8 +46,7 @@ public sealed class ScanEngine(ClamAvManager clam)
                 var m = Regex.Match(line, @"^(.*):\s+(.+)\s+FOUND\s*$");
                 if (m.Success) hits.Add(new ScanHit(m.Groups[1].Value.Trim(), m.Groups[2].Value.Trim()));
             }
-            // Exit code 2 with clamd unreachable means that no file was scanned.
-            ran = p.ExitCode != 2 || _clam.IsClamdAlive();
+            ran = !DidNotRun(p);
         }
         catch (Exception ex) { Log.Write("scan-fout (lijst): " + ex.Message); }
         finally { try { File.Delete(list); } catch { } }
@@ -82,8 +83,7 @@ public sealed class ScanEngine(ClamAvManager clam)
                 var f = Regex.Match(line, @"Scanned files:\s*(\d+)");
                 if (f.Success && int.TryParse(f.Groups[1].Value, out var n)) scanned += n;
             }
-            // Exit code 2 with clamd unreachable means that the scan did not run.
-            if (p.ExitCode == 2 && !_clam.IsClamdAlive()) scanned = -1;
+            if (DidNotRun(p)) scanned = -1;
         }
         catch (Exception ex) { Log.Write("scan-fout: " + ex.Message); scanned = -1; }
         // Scanned stays 0 when no summary line was parsed; the caller then falls back to counting

@@ -231,11 +231,11 @@ public sealed class MainWindow : Window
         // The scan type is derived from the button label: any label containing "Volledig"
         // (case-insensitive) requests a full scan, everything else a quick one.
         bool full = label.Contains("Volledig", StringComparison.OrdinalIgnoreCase);
+        if (!AppData.RequestScan(full ? "full" : "quick")) { Toast("Scanverzoek kon niet worden doorgegeven aan de service."); return; }
         _scanKind = "scan"; _scanFull = full;
         _scanStart = DateTime.Now; _scanPhase = "running"; _scanSeenBusy = false;
         _scanStatus = label + " bezig…";
         _scanSub = full ? "Volledige scan van alle schijven — dit kan lang duren…" : "Bezig met controleren van bestanden…";
-        if (!AppData.RequestScan(full ? "full" : "quick")) { _scanPhase = "idle"; Toast("Scanverzoek kon niet worden doorgegeven aan de service."); return; }
         // Switches to the first tab so the progress card built by Tab1 is visible, and rebuilds it
         // before the timer starts updating its text.
         _active = 0; RenderTabs();
@@ -246,11 +246,11 @@ public sealed class MainWindow : Window
     {
         // Same guard as StartScan: an update cannot start while a scan is running, and vice versa.
         if (_scanPhase == "running") return;
+        if (!AppData.RequestSync()) { Toast("Bijwerkverzoek kon niet worden doorgegeven aan de service."); return; }
         _scanKind = "update";
         _scanStart = DateTime.Now; _scanPhase = "running"; _scanSeenBusy = false;
         _scanStatus = "Bescherming bijwerken…";
         _scanSub = "Bezig met verbinden en bijwerken…";
-        if (!AppData.RequestSync()) { _scanPhase = "idle"; Toast("Bijwerkverzoek kon niet worden doorgegeven aan de service."); return; }
         _active = 0; RenderTabs();
         _scanTimer.Start();
     }
