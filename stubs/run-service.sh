@@ -14,6 +14,6 @@ cd "$run"
 dotnet "$stubs/ManagementServer/bin/Debug/net10.0/ManagementServer.dll" http://127.0.0.1:5080/ "$stubs/data" &
 server=$!
 trap 'kill $server 2>/dev/null' EXIT
-svc="$top/001_MelbeBexService/bin/Debug/net10.0/LordaLin"
+svc="$top/MelbeBex.Service/bin/Debug/net10.0/LordaLin"
 "$svc" --ensure-config http://127.0.0.1:5080 free
 PATH="$stubs/bin:$PATH" "$svc"
