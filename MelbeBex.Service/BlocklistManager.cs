@@ -68,13 +68,13 @@ namespace MelbeBex.Service
                 using var doc = await api.GetAsync($"/api/antivirus/free/agents/{Uri.EscapeDataString(_cfg.AgentId)}/adfilter");
                 if (doc != null)
                 {
-                    bool plaanOn = doc.RootElement.TryGetProperty("enabled", out var en) && en.GetBoolean();
+                    bool adFilterOn = doc.RootElement.TryGetProperty("enabled", out var en) && en.GetBoolean();
                     var doms = new List<string>();
-                    if (plaanOn && doc.RootElement.TryGetProperty("domains", out var ds))
+                    if (adFilterOn && doc.RootElement.TryGetProperty("domains", out var ds))
                         foreach (var d in ds.EnumerateArray()) { var x = d.GetString(); if (!string.IsNullOrWhiteSpace(x)) doms.Add(x!.Trim().ToLowerInvariant()); }
                     if (doms.Count > 12000) doms = doms.Take(12000).ToList();
                     // When disabled, an empty list removes the existing ad block.
-                    ApplyHosts(AdBeg, AdEnd, plaanOn ? doms.Distinct().ToList() : new List<string>());
+                    ApplyHosts(AdBeg, AdEnd, adFilterOn ? doms.Distinct().ToList() : new List<string>());
                 }
             }
             catch (Exception ex) { Log.Write("adfilter mislukt: " + ex.Message); }

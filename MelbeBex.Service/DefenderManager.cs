@@ -17,7 +17,7 @@ public static class DefenderManager
 
     public static Dictionary<string, object?>? Status()
     {
-        // Asks for compact JSON with fixed short keys so that GV can read them back.
+        // Asks for compact JSON with fixed short keys so that GetValue can read them back.
         var txt = RunPs("$s=Get-MpComputerStatus -ErrorAction Stop; [pscustomobject]@{ rt=[bool]$s.RealTimeProtectionEnabled; amEnabled=[bool]$s.AMServiceEnabled; sigAge=[int]$s.AntivirusSignatureAge; sigVer=[string]$s.AntivirusSignatureVersion; tamper=[bool]$s.IsTamperProtected; nis=[bool]$s.NISEnabled } | ConvertTo-Json -Compress");
         // An empty output means PowerShell failed or Defender is not available, and the result is
         // null.
@@ -27,8 +27,8 @@ public static class DefenderManager
             using var doc = JsonDocument.Parse(txt);
             var r = doc.RootElement;
             return new Dictionary<string, object?> {
-                ["rt"] = GV("rt", r), ["amEnabled"] = GV("amEnabled", r), ["sigAge"] = GV("sigAge", r),
-                ["sigVer"] = GV("sigVer", r), ["tamper"] = GV("tamper", r), ["nis"] = GV("nis", r),
+                ["rt"] = GetValue("rt", r), ["amEnabled"] = GetValue("amEnabled", r), ["sigAge"] = GetValue("sigAge", r),
+                ["sigVer"] = GetValue("sigVer", r), ["tamper"] = GetValue("tamper", r), ["nis"] = GetValue("nis", r),
                 ["present"] = true,
             };
         }
@@ -68,7 +68,7 @@ public static class DefenderManager
         catch { return ""; }
     }
 
-    private static object? GV(string n, JsonElement r)
+    private static object? GetValue(string n, JsonElement r)
     {
         if (!r.TryGetProperty(n, out var v)) return null;
         // Only integer numbers are kept; fractional values become null.

@@ -386,13 +386,13 @@ public static class ServiceInstaller
 // zodat de tray-app ze kan tonen.
 public static class StatusWriter
 {
-    public static void WriteRealtime(bool running, int port, DateTime since, int chec_, int detected)
+    public static void WriteRealtime(bool running, int port, DateTime since, int checkedCount, int detected)
     {
         try
         {
             // "checked" is a C# keyword, so the property needs the @ prefix to keep that JSON
             // name.
-            var status = new { running, since = since.ToString("o"), port, @checked = chec_, detected, engine = "ClamAV realtime", updated = DateTime.UtcNow.ToString("o") };
+            var status = new { running, since = since.ToString("o"), port, @checked = checkedCount, detected, engine = "ClamAV realtime", updated = DateTime.UtcNow.ToString("o") };
             File.WriteAllText(Path.Combine(AgentConfig.DataDir, "realtime-status.json"), System.Text.Json.JsonSerializer.Serialize(status, AgentConfig.JsonOpts));
         }
         catch { }

@@ -55,18 +55,18 @@ public sealed class UsbScanManager
                 clam.EnsureClamd();
                 var block = cfg.Feature("onAccessBlock", true);
                 var engine = new ScanEngine(clam);
-                var bedr = 0;
+                var threats = 0;
                 var res = engine.ScanPath(root);
                 foreach (var h in res.Hits)
                 {
-                    bedr++;
+                    threats++;
                     var action = "detected";
                     if (block)
                         action = _q.MoveToQuarantine(h.Path, h.Signature) is null ? "detected" : "quarantine";
                     Log.Write($"BEDREIGING (USB): {h.Signature} -> {h.Path} ({action})");
                     DetectionReporter.ReportAsync(cfg, h.Signature, h.Path, action, false);
                 }
-                Log.Write($"USB-scan klaar: {root} — {bedr} detectie(s)");
+                Log.Write($"USB-scan klaar: {root} — {threats} detectie(s)");
             }
             catch (Exception ex) { Log.Write("usb-scan-run fout: " + ex.Message); }
             finally { Interlocked.Exchange(ref _busy, 0); }
