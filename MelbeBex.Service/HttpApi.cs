@@ -20,7 +20,7 @@ public sealed class HttpApi : IDisposable
         if (cfg.AllowInsecureTls)
             handler.ServerCertificateCustomValidationCallback = HttpClientHandler.DangerousAcceptAnyServerCertificateValidator;
         _http = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(120) };
-        _http.DefaultRequestHeaders.UserAgent.ParseAdd("MelbeBexFree/0.5.15");
+        _http.DefaultRequestHeaders.UserAgent.ParseAdd("MelbeBexFree/" + Worker.ThisVersion);
     }
 
     public async Task<JsonDocument?> GetAsync(string path)

@@ -20,7 +20,7 @@ internal class Program
         var builder = Host.CreateApplicationBuilder(args);
         // The service name given here must match the name the installer registers, or the service
         // control manager cannot attach to this process.
-        builder.Services.AddWindowsService(o => o.ServiceName = "MelbeBex");
+        builder.Services.AddWindowsService(o => o.ServiceName = ServiceInstaller.ServiceName);
         builder.Services.AddHostedService<Worker>();
         // Run blocks until the host stops, so 0 is returned only after a normal shutdown.
         builder.Build().Run();

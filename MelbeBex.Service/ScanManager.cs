@@ -190,7 +190,7 @@ public sealed class SelfUpdateManager
             if (!doc.RootElement.TryGetProperty("svcVersion", out var wv)) return false;
             // Equal to the built-in version means nothing to do; any other non-empty value, older
             // or newer, proceeds to verification.
-            var want = wv.GetString(); if (string.IsNullOrEmpty(want)) return false; if (want == "0.5.15") return false;
+            var want = wv.GetString(); if (string.IsNullOrEmpty(want)) return false; if (want == Worker.ThisVersion) return false;
             // Verifieer release-handtekening + verwachte hashes; weiger onbedoelde/aangepaste updates.
             var svcSha = doc.RootElement.TryGetProperty("svcSha256", out var svcEl) ? (svcEl.GetString() ?? "") : "";
             var appSha = doc.RootElement.TryGetProperty("appSha256", out var appEl) ? (appEl.GetString() ?? "") : "";
@@ -200,7 +200,7 @@ public sealed class SelfUpdateManager
             // then reject every non-empty file.
             var canon = $"{want}|{svcSha}|{appSha}";
             if (!VerifySig(canon, sig)) { Log.Write("Self-update GEWEIGERD: ongeldige of ontbrekende handtekening op manifest."); return false; }
-            Log.Write("Service-update beschikbaar (geldig ondertekend): 0.5.15 -> " + want);
+            Log.Write("Service-update beschikbaar (geldig ondertekend): " + Worker.ThisVersion + " -> " + want);
             var updDir = Path.Combine(AgentConfig.DataDir, "update"); Directory.CreateDirectory(updDir);
             // service-exe
             var svcBytes = await api.GetBytesAsync("/brilelia/freeapp/LordaLin.exe");
@@ -228,7 +228,7 @@ public sealed class SelfUpdateManager
             var sb = new StringBuilder();
             sb.AppendLine("@echo off");
             sb.AppendLine($"set \"LOG={log}\"");
-            sb.AppendLine($"echo [%date% %time%] update 0.5.15 -^> {want} >> \"%LOG%\"");
+            sb.AppendLine($"echo [%date% %time%] update {Worker.ThisVersion} -^> {want} >> \"%LOG%\"");
             // Short pause so the service can log and return from this method before it is stopped.
             sb.AppendLine("timeout /t 2 /nobreak >nul");
             sb.AppendLine($"sc stop {ServiceInstaller.ServiceName} >> \"%LOG%\" 2>&1");
@@ -276,7 +276,7 @@ public sealed class SelfUpdateManager
             // The helper runs detached because it stops this service; anything after this call may
             // be cut off once the service stops.
             Process.Start(new ProcessStartInfo("cmd.exe", "/c \"" + cmd + "\"") { UseShellExecute = true, CreateNoWindow = true, WindowStyle = ProcessWindowStyle.Hidden });
-            Log.Write($"Service-update helper gestart (0.5.15 -> {want}); service stopt zo voor vervanging.");
+            Log.Write($"Service-update helper gestart ({Worker.ThisVersion} -> {want}); service stopt zo voor vervanging.");
             return true;
         }
         catch (Exception e) { Log.Write("self-update mislukt: " + e.Message); return false; }
@@ -293,7 +293,7 @@ public static class ServiceInstaller
         switch (a)
         {
             case "--version":
-                Console.WriteLine("0.5.15");
+                Console.WriteLine(Worker.ThisVersion);
                 return 0;
             case "--ensure-config":
                 EnsureConfig(args.Length > 1 ? args[1] : null, args.Length > 2 ? args[2] : null);
@@ -428,7 +428,7 @@ public static class TamperManager
             // Repeated calls with the same setting skip sc.exe; the flags are static, so the first
             // call per process always applies.
             if (_applied && _lastOn == on) return; _applied = true; _lastOn = on;
-            var svc = MelbeBex.Service.ServiceInstaller.ServiceName;
+            var svc = ServiceInstaller.ServiceName;
             if (on)
             {
                 // herstart-acties: 5s / 10s / 30s, reset na 1 dag zonder crash
