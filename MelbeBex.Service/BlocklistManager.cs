@@ -51,7 +51,7 @@ namespace MelbeBex.Service
                             if (string.IsNullOrEmpty(val)) continue;
                             // Any scope other than "ip", including a missing one, is treated as a
                             // domain.
-                            if (scope == "ip") ips.Add(val!); else domains.Add(val!);
+                            if (scope == "ip") ips.Add(val); else domains.Add(val);
                         }
                         ApplyHosts(WebBeg, WebEnd, domains.Select(BlockDomain).Where(d => d != null).Select(d => d!).Distinct().ToList());
                         ApplyFirewall(ips);
@@ -71,7 +71,7 @@ namespace MelbeBex.Service
                     bool adFilterOn = doc.RootElement.TryGetProperty("enabled", out var en) && en.GetBoolean();
                     var doms = new List<string>();
                     if (adFilterOn && doc.RootElement.TryGetProperty("domains", out var ds))
-                        foreach (var d in ds.EnumerateArray()) { var x = d.GetString(); if (!string.IsNullOrWhiteSpace(x)) doms.Add(x!.Trim().ToLowerInvariant()); }
+                        foreach (var d in ds.EnumerateArray()) { var x = d.GetString(); if (!string.IsNullOrWhiteSpace(x)) doms.Add(x.Trim().ToLowerInvariant()); }
                     if (doms.Count > 12000) doms = doms.Take(12000).ToList();
                     // When disabled, an empty list removes the existing ad block.
                     ApplyHosts(AdBeg, AdEnd, adFilterOn ? doms.Distinct().ToList() : new List<string>());

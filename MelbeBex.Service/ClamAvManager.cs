@@ -19,7 +19,7 @@ public sealed class ClamAvManager
     private string DbDir
     {
         // The config value is used only when it is non-empty.
-        get => !string.IsNullOrEmpty(_cfg.DbDir) ? _cfg.DbDir! : Path.Combine(AgentConfig.DataDir, "db");
+        get => !string.IsNullOrEmpty(_cfg.DbDir) ? _cfg.DbDir : Path.Combine(AgentConfig.DataDir, "db");
     }
     private string ConfPath => Path.Combine(AgentConfig.DataDir, "clamd.conf");
 
@@ -39,7 +39,7 @@ public sealed class ClamAvManager
     public string? FindTool(string name)
     {
         var dirs = new System.Collections.Generic.List<string>();
-        if (!string.IsNullOrEmpty(_cfg.EngineDir)) dirs.Add(_cfg.EngineDir!);
+        if (!string.IsNullOrEmpty(_cfg.EngineDir)) dirs.Add(_cfg.EngineDir);
         dirs.Add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "IxnoDex Security Free", "engine"));
         foreach (var d in dirs)
         {

@@ -42,7 +42,7 @@ public static class DefenderManager
         var sb = new StringBuilder();
         sb.Append("try { Set-MpPreference -PUAProtection Enabled -ErrorAction Stop } catch {}; ");
         foreach (var p in new[] { engineDir, quarantineDir, dataDir })
-            if (!string.IsNullOrEmpty(p)) sb.Append($"try {{ Add-MpPreference -ExclusionPath '{p!.Replace("'", "''")}' -ErrorAction Stop }} catch {{}}; ");
+            if (!string.IsNullOrEmpty(p)) sb.Append($"try {{ Add-MpPreference -ExclusionPath '{p.Replace("'", "''")}' -ErrorAction Stop }} catch {{}}; ");
         RunPs(sb.ToString());
         Log.Write("Defender versterkt: PUA-bescherming aan + ITGarteFen-mappen uitgesloten (indien Tamper Protection toestaat)");
     }

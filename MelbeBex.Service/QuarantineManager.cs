@@ -69,8 +69,8 @@ public sealed class QuarantineManager
             var blob = Directory.GetFiles(Dir, id + "_*").FirstOrDefault();
             if (blob != null && !string.IsNullOrEmpty(meta?.Original))
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(meta!.Original!)!);
-                File.Move(blob, meta.Original!, true);
+                Directory.CreateDirectory(Path.GetDirectoryName(meta.Original)!);
+                File.Move(blob, meta.Original, true);
             }
             else return false;
             File.Delete(json);
