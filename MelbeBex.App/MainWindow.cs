@@ -24,7 +24,7 @@ public sealed class MainWindow : Window
     /// Applies alpha a (0–255) to a hex colour, e.g. SBa("#3b82f6", 34) gives the badge background
     /// at about 13% opacity.
     /// </summary>
-    static SolidColorBrush SBa(string h, byte a) => new(Color.FromArgb(a, ((Color)ColorConverter.ConvertFromString(h)).R, ((Color)ColorConverter.ConvertFromString(h)).G, ((Color)ColorConverter.ConvertFromString(h)).B));
+    static SolidColorBrush SBa(string h, byte a) => new(Color.FromArgb(a, Col(h).R, Col(h).G, Col(h).B));
     static Thickness M(double l, double t, double r, double b) => new(l, t, r, b);
     static readonly Brush Bg = SB("#0b1220"), Panel = SB("#111c30"), Panel2 = SB("#16223a"), Line = SB("#26344f"),
         Head = SB("#0e1830"), Txt = SB("#e8eef9"), Muted = SB("#8aa0c0"), Green = SB("#22c55e"), Amber = SB("#f59e0b"),
@@ -649,7 +649,7 @@ public sealed class MainWindow : Window
             // A detection counts as mail when either its source or its type is "mail".
             bool isMail = d.Source == "mail" || d.Type == "mail";
             // Doelwit (met mail-icoon bij mail) · Type (met mail-tag bij mail) · Datum · Status
-            UIElement c0 = isMail ? TB("✉  " + target, 11, Amber) : (UIElement)TB(target, 11, Txt);
+            UIElement c0 = isMail ? TB("✉  " + target, 11, Amber) : TB(target, 11, Txt);
             UIElement c1;
             if (isMail)
             {
@@ -837,7 +837,7 @@ public sealed class MainWindow : Window
         var p3 = Pt(cx, cy, ri, a0);
         // The large-arc flag must be set for arcs above 180 degrees or the path takes the short
         // way round.
-        bool large = (a1 - a0) > 180 ? true : false;
+        bool large = (a1 - a0) > 180;
         // Numbers are formatted with the invariant culture because a comma decimal separator would
         // break the path syntax.
         var inv = System.Globalization.CultureInfo.InvariantCulture;
@@ -1005,7 +1005,7 @@ public sealed class MainWindow : Window
                 bmp.BeginInit(); bmp.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
                 bmp.StreamSource = new MemoryStream(_pLogo); bmp.EndInit(); bmp.Freeze();
                 logoWrap.Background = SB("#ffffff");
-                logoWrap.Child = new Image { Source = bmp, Stretch = System.Windows.Media.Stretch.Uniform, Margin = M(4, 4, 4, 4) };
+                logoWrap.Child = new Image { Source = bmp, Stretch = Stretch.Uniform, Margin = M(4, 4, 4, 4) };
                 gotLogo = true;
             }
             catch { gotLogo = false; }
@@ -1031,9 +1031,7 @@ public sealed class MainWindow : Window
         var actRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = M(0, 12, 0, 0) };
         if (site.Length > 0)
         {
-            // Local copy captured by the click handler.
-            var site0 = site;
-            var siteBtn = FlatBtn("Bezoek website →", true, () => { try { Process.Start(new ProcessStartInfo(site0) { UseShellExecute = true }); } catch { } });
+            var siteBtn = FlatBtn("Bezoek website →", true, () => { try { Process.Start(new ProcessStartInfo(site) { UseShellExecute = true }); } catch { } });
             siteBtn.Padding = new Thickness(16, 8, 16, 8);
             siteBtn.Margin = M(0, 0, 10, 0);
             actRow.Children.Add(siteBtn);
@@ -1076,7 +1074,7 @@ public sealed class MainWindow : Window
 
     // Embleem als vector: gouden kroon, blauw schild en een knuppel met gouden ring —
     // getekend in WPF, scherp op alle resoluties.
-    static System.Windows.Controls.Viewbox Emblem(double w, double h)
+    static Viewbox Emblem(double w, double h)
     {
         static void Rc(Canvas r, double x, double y, double rw, double rh, double rx, Brush fill, double? op)
         {
@@ -1170,7 +1168,7 @@ public sealed class MainWindow : Window
     {
         var pc = new PointCollection();
         foreach (var p in pts) pc.Add(new Point(p.X, p.Y));
-        c.Children.Add(new System.Windows.Shapes.Polygon { Points = pc, Fill = fill });
+        c.Children.Add(new Polygon { Points = pc, Fill = fill });
     }
 
     /// <summary>
@@ -1180,10 +1178,10 @@ public sealed class MainWindow : Window
     internal static System.Windows.Media.Imaging.RenderTargetBitmap RenderEmblem(int w, int h)
     {
         var v = Emblem(w, h);
-        v.Measure(new System.Windows.Size(w, h));
-        v.Arrange(new System.Windows.Rect(0, 0, w, h));
+        v.Measure(new Size(w, h));
+        v.Arrange(new Rect(0, 0, w, h));
         v.UpdateLayout();
-        var rtb = new System.Windows.Media.Imaging.RenderTargetBitmap(w, h, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
+        var rtb = new System.Windows.Media.Imaging.RenderTargetBitmap(w, h, 96, 96, PixelFormats.Pbgra32);
         rtb.Render(v);
         // Frozen so the bitmap can be used as the window icon and re-encoded without further
         // changes.

@@ -1,11 +1,6 @@
 using System.Windows;
-using MediaColor = System.Windows.Media.Color;
-using MediaColors = System.Windows.Media.Colors;
 using WFIcon = System.Drawing.Icon;
-using WFColor = System.Drawing.Color;
-using WFImage = System.Drawing.Image;
 using Drawing = System.Drawing;
-using MelbeBex.App;
 
 namespace MelbeBex.App;
 

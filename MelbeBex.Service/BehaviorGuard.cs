@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
-using MelbeBex.Service;
 
 namespace MelbeBex.Service
 {
@@ -68,12 +67,12 @@ namespace MelbeBex.Service
                     if (cfg.Feature("ransomware", true)) { EnsureWatchers(); Evaluate(cfg); }
                     else StopWatchers();
                 }
-                catch (System.Exception ex)
+                catch (Exception ex)
                 {
                     Log.Write("behavior-guard fout: " + ex.Message);
                 }
                 // Cancellation throws out of Delay, and the break leads to StopWatchers below.
-                try { await System.Threading.Tasks.Task.Delay(3000, ct); } catch { break; }
+                try { await Task.Delay(3000, ct); } catch { break; }
             }
             StopWatchers();
         }
@@ -178,7 +177,7 @@ namespace MelbeBex.Service
         }
 
         // Nooit systeemprocessen of onze eigen onderdelen beëindigen.
-        static bool IsKillable(System.Diagnostics.Process p)
+        static bool IsKillable(Process p)
         {
             try
             {

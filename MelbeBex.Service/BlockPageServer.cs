@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Net;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
 using System.Threading;
@@ -248,32 +250,32 @@ public static class CertHelper
 
     private static string? EnsureCert()
     {
-        using var store = new System.Security.Cryptography.X509Certificates.X509Store(System.Security.Cryptography.X509Certificates.StoreName.My,
-            System.Security.Cryptography.X509Certificates.StoreLocation.LocalMachine);
-        store.Open(System.Security.Cryptography.X509Certificates.OpenFlags.ReadWrite);
+        using var store = new X509Store(StoreName.My,
+            StoreLocation.LocalMachine);
+        store.Open(OpenFlags.ReadWrite);
         foreach (var c in store.Certificates)
             if (c.Subject == Subject && c.HasPrivateKey && c.NotAfter > DateTime.Now.AddDays(30)) return c.Thumbprint;
-        using var rsa = System.Security.Cryptography.RSA.Create(2048);
-        var req = new System.Security.Cryptography.X509Certificates.CertificateRequest(Subject, rsa,
-            System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.RSASignaturePadding.Pkcs1);
+        using var rsa = RSA.Create(2048);
+        var req = new CertificateRequest(Subject, rsa,
+            HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         // A leaf certificate (not a CA) whose enhanced key usage is limited to server
         // authentication.
-        req.CertificateExtensions.Add(new System.Security.Cryptography.X509Certificates.X509BasicConstraintsExtension(false, false, 0, false));
-        req.CertificateExtensions.Add(new System.Security.Cryptography.X509Certificates.X509EnhancedKeyUsageExtension(
-            new System.Security.Cryptography.OidCollection { new("1.3.6.1.5.5.7.3.1") }, false));
-        req.CertificateExtensions.Add(new System.Security.Cryptography.X509Certificates.X509KeyUsageExtension(
-            System.Security.Cryptography.X509Certificates.X509KeyUsageFlags.DigitalSignature | System.Security.Cryptography.X509Certificates.X509KeyUsageFlags.KeyEncipherment, false));
+        req.CertificateExtensions.Add(new X509BasicConstraintsExtension(false, false, 0, false));
+        req.CertificateExtensions.Add(new X509EnhancedKeyUsageExtension(
+            new OidCollection { new("1.3.6.1.5.5.7.3.1") }, false));
+        req.CertificateExtensions.Add(new X509KeyUsageExtension(
+            X509KeyUsageFlags.DigitalSignature | X509KeyUsageFlags.KeyEncipherment, false));
         // Validity starts one day back so clock skew does not make the certificate not-yet-valid.
         using var cert = req.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(10));
         // Eerst exporteren+laden (uit geheugen) en pas daarna in de Windows-store toevoegen.
-        var pfx = cert.Export(System.Security.Cryptography.X509Certificates.X509ContentType.Pfx);
-        var flags = System.Security.Cryptography.X509Certificates.X509KeyStorageFlags.MachineKeySet
-            | System.Security.Cryptography.X509Certificates.X509KeyStorageFlags.Exportable
-            | System.Security.Cryptography.X509Certificates.X509KeyStorageFlags.PersistKeySet;
+        var pfx = cert.Export(X509ContentType.Pfx);
+        var flags = X509KeyStorageFlags.MachineKeySet
+            | X509KeyStorageFlags.Exportable
+            | X509KeyStorageFlags.PersistKeySet;
         // The PFX round trip, loaded as MachineKeySet with PersistKeySet, makes the private key
         // persist in the machine key store. Without it the key from CreateSelfSigned is ephemeral
         // and cannot be used by the HTTP binding.
-        var loaded = System.Security.Cryptography.X509Certificates.X509CertificateLoader.LoadPkcs12(pfx, null, flags);
+        var loaded = X509CertificateLoader.LoadPkcs12(pfx, null, flags);
         store.Add(loaded);
         store.Close();
         Log.Write("HTTPS-blokcertificaat aangemaakt");

@@ -7,7 +7,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using MelbeBex.Service;
 
 namespace MelbeBex.Service
 {
@@ -125,7 +124,7 @@ namespace MelbeBex.Service
                     catch when (attempt < 5) { System.Threading.Thread.Sleep(350); }
                 }
                 // DNS-cache flushen zodat nieuwe/verwijderde domeinen DIRECT effect hebben.
-                try { var fl = new ProcessStartInfo("ipconfig", "/flushdns") { UseShellExecute = false, CreateNoWindow = true }; using var p = System.Diagnostics.Process.Start(fl); p?.WaitForExit(5000); } catch { }
+                try { var fl = new ProcessStartInfo("ipconfig", "/flushdns") { UseShellExecute = false, CreateNoWindow = true }; using var p = Process.Start(fl); p?.WaitForExit(5000); } catch { }
             }
             catch (Exception ex) { Log.Write("hosts bijwerken mislukt: " + ex.Message); }
         }
@@ -165,7 +164,7 @@ namespace MelbeBex.Service
                 // Output is redirected but never read. A large output could fill the pipe, and
                 // WaitForExit would then time out after 15 s.
                 var psi = new ProcessStartInfo("netsh", args) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
-                using var p = System.Diagnostics.Process.Start(psi); p?.WaitForExit(15000);
+                using var p = Process.Start(psi); p?.WaitForExit(15000);
             }
             catch { }
         }

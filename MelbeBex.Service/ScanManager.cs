@@ -393,7 +393,7 @@ public static class StatusWriter
             // "checked" is a C# keyword, so the property needs the @ prefix to keep that JSON
             // name.
             var status = new { running, since = since.ToString("o"), port, @checked = checkedCount, detected, engine = "ClamAV realtime", updated = DateTime.UtcNow.ToString("o") };
-            File.WriteAllText(Path.Combine(AgentConfig.DataDir, "realtime-status.json"), System.Text.Json.JsonSerializer.Serialize(status, AgentConfig.JsonOpts));
+            File.WriteAllText(Path.Combine(AgentConfig.DataDir, "realtime-status.json"), JsonSerializer.Serialize(status, AgentConfig.JsonOpts));
         }
         catch { }
     }
@@ -410,7 +410,7 @@ public static class StatusWriter
         try
         {
             var r = new { scannedAt = DateTime.UtcNow.ToString("o"), filesScanned, threats, durationMs, scanner = "ClamAV", scope = full ? "full" : "quick" };
-            File.WriteAllText(Path.Combine(AgentConfig.DataDir, "scan-result.json"), System.Text.Json.JsonSerializer.Serialize(r, AgentConfig.JsonOpts));
+            File.WriteAllText(Path.Combine(AgentConfig.DataDir, "scan-result.json"), JsonSerializer.Serialize(r, AgentConfig.JsonOpts));
         }
         catch { }
     }
@@ -448,6 +448,6 @@ public static class TamperManager
     {
         // Waits at most 5 seconds; failures are ignored, so the cached state can differ from the
         // actual service setting.
-        try { var psi = new System.Diagnostics.ProcessStartInfo("sc.exe", args) { UseShellExecute = false, CreateNoWindow = true }; using var p = System.Diagnostics.Process.Start(psi); p?.WaitForExit(5000); } catch { }
+        try { var psi = new ProcessStartInfo("sc.exe", args) { UseShellExecute = false, CreateNoWindow = true }; using var p = Process.Start(psi); p?.WaitForExit(5000); } catch { }
     }
 }
