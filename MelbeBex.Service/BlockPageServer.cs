@@ -14,14 +14,14 @@ namespace MelbeBex.Service;
 // Toont de blokpagina en stuurt deblokkeringsverzoeken door naar de beheerkant.
 public sealed class BlockPageServer : IDisposable
 {
-    /// <summary>
-    /// Read by the block page on every request and written once by LoadConfig on a background task;
-    /// until that task finishes the built-in Dutch contact text is shown.
-    /// </summary>
     private readonly AgentConfig _cfg;
     private HttpListener? _l;
     private Task? _t;
     private CancellationTokenSource? _cts;
+    /// <summary>
+    /// Read by the block page on every request and written once by LoadConfig on a background task;
+    /// until that task finishes the built-in Dutch contact text is shown.
+    /// </summary>
     private string _contact = "Neem contact op met uw IT-beheerder voor deblokkering.";
     /// <summary>
     /// Defaults to true, so the unblock form is shown unless the server explicitly sends
