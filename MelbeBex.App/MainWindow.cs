@@ -494,7 +494,7 @@ public sealed class MainWindow : Window
             int fs = s.TryGetProperty("filesScanned", out var fse) ? fse.GetInt32() : 0;
             int th = s.TryGetProperty("threats", out var the) ? the.GetInt32() : 0;
             long dur = s.TryGetProperty("durationMs", out var dure) ? dure.GetInt64() : 0;
-            string dt = s.TryGetProperty("scannedAt", out var att) ? att.GetString() ?? "" : "";
+            string dt = at.GetString() ?? "";
             // If the timestamp does not parse, the raw string is shown unchanged.
             try { var d0 = DateTime.Parse(dt, null, System.Globalization.DateTimeStyles.RoundtripKind).ToLocalTime(); dt = d0.ToString("dd-MM-yyyy HH:mm"); } catch { }
             var row = new StackPanel { Orientation = Orientation.Horizontal, Margin = M(0, 2, 0, 6) };
